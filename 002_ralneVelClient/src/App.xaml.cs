@@ -126,7 +126,7 @@ namespace ralneVel.Client
         {
             string appDir = AppDomain.CurrentDomain.BaseDirectory;
             string okFlag = Path.Combine(appDir, "update.ok");
-            // Whether update.ok exists is passed to the updater as isChildProcess, and the file is
+            // Whether update.ok exists is passed to the updater as skipOnce, and the file is
             // deleted right away so only this one start sees it.
             bool parentVerified = File.Exists(okFlag);
             if (parentVerified)
@@ -139,13 +139,13 @@ namespace ralneVel.Client
             try
             {
                 Core.AutoUpdater.Start(
-                    webApiUrl: WebApiUrl,
-                    manifestPathOnServer: "update/manifest_client.json",
-                    moduleName: "lorvavel.exe",
-                    isChildProcess: parentVerified,
-                    alwaysCheckOnStart: false,
-                    selectConfirm: SelectConfirmUpdateAsync,
-                    onBeforeUpdate: ExitForUpdate);
+                    serverUrl: WebApiUrl,
+                    manifestPath: "update/manifest_client.json",
+                    exeName: "lorvavel.exe",
+                    skipOnce: parentVerified,
+                    force: false,
+                    confirm: SelectConfirmUpdateAsync,
+                    exit: ExitForUpdate);
             }
             catch { }
         }

@@ -3,11 +3,8 @@ using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Threading;
-using System.Threading.Tasks;
 using Microsoft.CSharp;
 using Xunit;
 
@@ -45,8 +42,8 @@ namespace Program.Tests
             var zip = MakePackage("app/");
             var ended = Process.Start(new ProcessStartInfo("true") { UseShellExecute = false });
             ended.WaitForExit();
-            using (var server = new PackageServer(File.ReadAllBytes(zip)))
-            using (var p = StartUpdater("--url", server.Url, "--hash", Sha256(zip), "--dir", _inst,
+            using (var server = new LocalServer(r => File.ReadAllBytes(zip)))
+            using (var p = StartUpdater("--url", server.Url + "package.zip", "--hash", Sha256(zip), "--dir", _inst,
                 "--exe", "lorvavel.exe", "--pid", ended.Id.ToString()))
             {
                 Assert.True(p.WaitForExit(60000), "更新器没有自己退出");
@@ -84,8 +81,8 @@ namespace Program.Tests
         public void Url_WithWrongHash_LeavesInstallFolderUntouched()
         {
             var zip = MakePackage("app/");
-            using (var server = new PackageServer(File.ReadAllBytes(zip)))
-            using (var p = StartUpdater("--url", server.Url, "--hash", new string('0', 64), "--dir", _inst, "--exe", "lorvavel.exe"))
+            using (var server = new LocalServer(r => File.ReadAllBytes(zip)))
+            using (var p = StartUpdater("--url", server.Url + "package.zip", "--hash", new string('0', 64), "--dir", _inst, "--exe", "lorvavel.exe"))
             {
                 try
                 {
@@ -176,42 +173,6 @@ namespace Program.Tests
         private static void Kill(Process p)
         {
             try { if (!p.HasExited) { p.Kill(); p.WaitForExit(10000); } } catch (InvalidOperationException) { }
-        }
-
-        /// <summary>127.0.0.1 上的一个 HttpListener，任何请求都回这个更新包。</summary>
-        private sealed class PackageServer : IDisposable
-        {
-            private readonly HttpListener _listener = new HttpListener();
-            public readonly ManualResetEventSlim Served = new ManualResetEventSlim();
-            public readonly string Url;
-
-            public PackageServer(byte[] body)
-            {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-                _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-                _listener.Start();
-                Url = "http://127.0.0.1:" + port + "/package.zip";
-                Task.Run(() =>
-                {
-                    while (_listener.IsListening)
-                    {
-                        try
-                        {
-                            var ctx = _listener.GetContext();
-                            ctx.Response.ContentLength64 = body.Length;
-                            ctx.Response.OutputStream.Write(body, 0, body.Length);
-                            ctx.Response.Close();
-                            Served.Set();
-                        }
-                        catch (Exception) { return; }
-                    }
-                });
-            }
-
-            public void Dispose() { _listener.Close(); }
         }
     }
 }
