@@ -115,6 +115,7 @@ namespace ralneVel.Client.Views
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
             RefreshDriverStatus();
+            if (!ParsecVDisplayInstaller.IsInstalled()) InstallDriver();
             Task.Run(() => FirewallCheck.EnsureInboundRules(LogSystemLine, StreamUdpPort, WebTcpPort));
         }
 
