@@ -117,12 +117,17 @@ namespace Updater
             Report(progress, "正在等待主程序退出…", -1);
             await Task.Run(() => WaitForMainExit());
 
-            var package = await ResolvePackage(progress);
+            try
+            {
+                var package = await ResolvePackage(progress);
 
-            Report(progress, "正在更新文件中，请勿关闭…", -1);
-            await Task.Run(() => ApplyPackage(package));
-
-            await Task.Run(() => CleanupTempZip());
+                Report(progress, "正在更新文件中，请勿关闭…", -1);
+                await Task.Run(() => ApplyPackage(package));
+            }
+            finally
+            {
+                await Task.Run(() => CleanupTempZip());
+            }
             await Task.Run(() => WriteOkMarker());
 
             Report(progress, "正在启动程序…", 100);
@@ -322,7 +327,7 @@ namespace Updater
             }
 
             if (string.IsNullOrEmpty(name)) return "";
-            if (name.Contains("..")) name = Path.GetFileName(name);
+            if (name.Contains("..") || Path.IsPathRooted(name)) name = Path.GetFileName(name);
 
             return Path.GetFullPath(Path.Combine(InstallDir, name));
         }

@@ -64,6 +64,9 @@ namespace Program.Tests
         public void Zip_WithOtherMarker_KeepsRootLayoutAndWritesThatMarker()
         {
             var zip = MakePackage("");
+            // 用绝对路径打包的条目也只落在安装目录里
+            using (var archive = ZipFile.Open(zip, ZipArchiveMode.Update))
+            using (var w = new StreamWriter(archive.CreateEntry(Path.Combine(_root, "rooted.txt")).Open())) w.Write("r");
             using (var p = StartUpdater("--zip", zip, "--dir", _inst, "--exe", "lorvavel.exe", "--marker", "done.flag"))
             {
                 Assert.True(p.WaitForExit(60000), "更新器没有自己退出");
@@ -73,6 +76,8 @@ namespace Program.Tests
             Assert.True(File.Exists(Path.Combine(_inst, "data", "x.txt")));
             Assert.False(File.Exists(Path.Combine(_inst, "obsolete.txt")));
             Assert.True(File.Exists(Path.Combine(_inst, "done.flag")));
+            Assert.False(File.Exists(Path.Combine(_root, "rooted.txt")));
+            Assert.Equal("r", File.ReadAllText(Path.Combine(_inst, "rooted.txt")));
             Assert.False(File.Exists(Path.Combine(_inst, "update.ok")));
             Assert.True(WaitFor(() => File.Exists(Path.Combine(_inst, "relaunched.txt")), 20000), "--exe 没有被重新启动");
         }
