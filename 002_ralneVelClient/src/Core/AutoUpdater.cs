@@ -94,8 +94,8 @@ namespace ralneVel.Client.Core
             }
         }
 
-        /// <summary>用户手动点"检查更新"时调用。</summary>
-        public static void ManualCheck(Action noUpdateCallback)
+        /// <summary>用户手动点"检查更新"时调用；检查失败时把异常交给 errorCallback。</summary>
+        public static void ManualCheck(Action noUpdateCallback, Action<Exception> errorCallback = null)
         {
             lock (SyncLock)
             {
@@ -123,9 +123,10 @@ namespace ralneVel.Client.Core
                     LaunchUpdater(_serverUrl, manifest, _exeName);
                     _exit();
                 }
-                catch
+                catch (Exception e)
                 {
-                    // 手动检查失败也静默吞掉
+                    // 手动检查失败要让用户知道
+                    errorCallback?.Invoke(e);
                 }
                 finally
                 {

@@ -194,7 +194,7 @@ namespace ralneVel.Client.Core
         {
             error = null;
             // CurrentUser 和 LocalMachine 下都可能登记了，两边都试。
-            bool anyDeleted = true;
+            bool anyDeleted = false;
             foreach (var hive in new[] { RegistryHive.CurrentUser, RegistryHive.LocalMachine })
             {
                 try
@@ -207,6 +207,7 @@ namespace ralneVel.Client.Core
                             continue;
                         }
                         run.DeleteValue(AutoStartValueName, false);
+                        anyDeleted = true;
                     }
                 }
                 catch (Exception e)
@@ -214,9 +215,13 @@ namespace ralneVel.Client.Core
                     if (hive == RegistryHive.CurrentUser)
                     {
                         anyDeleted = false;
-                        error = e.Message;
                     }
+                    error = e.Message;
                 }
+            }
+            if (!anyDeleted && error == null)
+            {
+                error = "两处 Run 键里都没有它的自启项";
             }
             return anyDeleted;
         }
