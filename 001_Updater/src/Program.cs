@@ -24,7 +24,7 @@ namespace Updater
 
         private static string _stripRoot;
 
-        // 约定写在升级包里的“系统级外文件名”文件名（不会被误删）
+        // 安装目录里的运行时数据文件：更新时既不覆盖，也不删除
         private static readonly string[] RuntimeDataFiles = new[] { "servers.json", "upd_restart.args" };
         private static readonly string[] NoDeleteExtensions = new[] { ".json" };
         // 更新后写入的状态标记文件
@@ -50,7 +50,6 @@ namespace Updater
             Application.Run(new UpdaterForm());
         }
 
-        
         private static void DumpDiagnostics(string[] args)
         {
             try
@@ -109,7 +108,7 @@ namespace Updater
         private static string Next(string[] args, ref int i) { return i + 1 < args.Length ? args[++i] : null; }
         private static bool ParsePid(string s, out int pid)
         {
-            pid = -1; return int.TryParse(s, out pid) && pid > 0;
+            return int.TryParse(s, out pid) && pid > 0;
         }
 
         internal static async Task RunAsync(IProgress<UpdateReport> progress)
@@ -299,8 +298,6 @@ namespace Updater
                 catch { }
             }
         }
-
-        
 
         private static bool IsNoDeleteFile(string fullPath)
         {
