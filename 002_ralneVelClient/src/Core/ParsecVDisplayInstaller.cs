@@ -46,8 +46,8 @@ namespace ralneVel.Client.Core
             // 同时看 32/64 位视图，装进 Wow6432Node 和装进本机的都认
             foreach (var view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
             {
-                using (var basek = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
-                using (var uninstall = basek.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"))
+                using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
+                using (var uninstall = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"))
                 {
                     if (uninstall == null)
                     {
@@ -199,8 +199,8 @@ namespace ralneVel.Client.Core
             {
                 try
                 {
-                    using (var basek = RegistryKey.OpenBaseKey(hive, RegistryView.Default))
-                    using (var run = basek.OpenSubKey(AutoStartSubKey, true))
+                    using (var baseKey = RegistryKey.OpenBaseKey(hive, RegistryView.Default))
+                    using (var run = baseKey.OpenSubKey(AutoStartSubKey, true))
                     {
                         if (run == null || run.GetValue(AutoStartValueName) == null)
                         {

@@ -145,7 +145,6 @@ namespace ralneVel.Client.Views
                 SaveDeviceHistory();
             }
 
-            bool learned = false;
             if (clients != null && clients.Count > 0)
             {
                 foreach (ClientInfo ci in clients)
@@ -355,11 +354,10 @@ namespace ralneVel.Client.Views
         {
             // The settings object gets the live _lastKnown list, not a copy, while the bound ids
             // are copied into a new list.
-            List<KnownDevice> snapshot = _lastKnown;
             List<string> bound = new List<string>(_boundIds);
             AppSettingsStore.Update(s =>
             {
-                s.Devices = snapshot;
+                s.Devices = _lastKnown;
                 s.BoundDevices = bound;
             });
         }

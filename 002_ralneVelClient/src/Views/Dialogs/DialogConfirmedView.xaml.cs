@@ -1,5 +1,4 @@
 using System.Windows;
-using System.Windows;
 using System.Windows.Controls;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;

@@ -16,27 +16,27 @@ namespace ralneVel.Client.Views.Dialogs
 
         public vmDialogConfirmed()
         {
-            this.Result = false;
-            this.OkCommand = new RelayCommand(ExeOK, false);
-            this.CancelCommand = new RelayCommand(ExeCancel, false);
+            Result = false;
+            OkCommand = new RelayCommand(ExeOK, false);
+            CancelCommand = new RelayCommand(ExeCancel, false);
         }
 
         public bool Result
         {
             get { return _result; }
-            set { base.Set<bool>(ref this._result, value); }
+            set { Set(ref _result, value); }
         }
 
         public string Title
         {
             get { return _title; }
-            set { base.Set<string>(ref this._title, value); }
+            set { Set(ref _title, value); }
         }
 
         public string Message
         {
             get { return _message; }
-            set { base.Set<string>(ref this._message, value); }
+            set { Set(ref _message, value); }
         }
 
         public RelayCommand OkCommand { get; private set; }
@@ -58,7 +58,5 @@ namespace ralneVel.Client.Views.Dialogs
             if (Close != null)
                 Close();
         }
-
-
     }
 }
